@@ -470,7 +470,7 @@ internal class Program
     /// Accepts only the Ethernet variants, Wi-Fi and tunnel types. Any other type, such as
     /// loopback, returns false, so its addresses are never offered.
     /// </summary>
-    static bool IsNetworkInterfaceTypeInterestIngFromUserPointOfView(NetworkInterfaceType ni)
+    internal static bool IsNetworkInterfaceTypeInterestIngFromUserPointOfView(NetworkInterfaceType ni)
     {
         switch (ni)
         {
@@ -487,7 +487,7 @@ internal class Program
         return false;
     }
 
-    static Connector? ConvertStringIntoConnectorObject(string? descString)
+    internal static Connector? ConvertStringIntoConnectorObject(string? descString)
     {
         if (string.IsNullOrWhiteSpace(descString))
             return null;
