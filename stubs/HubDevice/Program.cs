@@ -25,8 +25,11 @@ internal class Program
             .First();
         string mac = string.Join(":", physicalAddress.GetAddressBytes().Select(_ => _.ToString("X2")));
 
+        // The device's clock, as its log and its date-and-time reply show it.
+        string Now() => $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}";
+
         var uptime = Stopwatch.StartNew();
-        var log = new List<string> { $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} Device started, firmware {version}" };
+        var log = new List<string> { $"{Now()} Device started, firmware {version}" };
 
         using var udpClient = new UdpClient(new IPEndPoint(IPAddress.Any, 55600));
         Console.WriteLine($"Hub stand-in {address.Address} listening on UDP port 55600");
@@ -34,7 +37,7 @@ internal class Program
         {
             var sender = new IPEndPoint(IPAddress.Any, 0);
             string command = Encoding.ASCII.GetString(udpClient.Receive(ref sender));
-            log.Add($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {command} from {sender}");
+            log.Add($"{Now()} {command} from {sender}");
 
             // Unknown commands are only logged.
             string? reply = null;
@@ -47,13 +50,13 @@ internal class Program
                     reply = string.Join(Environment.NewLine, log);
                     break;
                 case "SEC_HUB -GETDATETIME":
-                    reply = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}";
+                    reply = Now();
                     break;
                 case "SEC_HUB -RESET":
                     // The tool reads no reply; the restart clears the log and the uptime.
                     uptime.Restart();
                     log.Clear();
-                    log.Add($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} Device restarted, firmware {version}");
+                    log.Add($"{Now()} Device restarted, firmware {version}");
                     break;
             }
 
