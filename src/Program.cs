@@ -205,22 +205,22 @@ internal class Program
                         return;
                     }
                 }
-                var udpClient = new UdpClient
+                using var udpClient = new UdpClient
                 {
                     EnableBroadcast = true,
                 };
                 // The request goes out from this bound port, so replies sent back to the sender's
-                // port reach this socket. Closing the client at the end frees the port so the next
-                // pass can bind it again.
+                // port reach this socket. Disposing the client on leaving this block, also when Bind
+                // or Send throws, frees the port so the next pass can bind it again.
                 udpClient.Client.Bind(new IPEndPoint(parsedIp, 55600));
 
-                // The token fires after 10 seconds, and that is the only way the listener loop
-                // ends: the pending ReceiveAsync throws OperationCanceledException and the loop
-                // breaks.
+                // The token fires after 10 seconds, and that is how the listener loop ends: the
+                // pending ReceiveAsync throws OperationCanceledException and the loop breaks. If Send
+                // throws, the client is disposed early and the loop breaks on ObjectDisposedException.
                 var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 var ct = cts.Token;
-                // Loops on ReceiveAsync until cancellation. Any other exception is printed, and
-                // receiving continues.
+                // Loops on ReceiveAsync until cancellation or disposal. Any other exception is
+                // printed, and receiving continues.
                 var listenTask = Task.Run(async () =>
                 {
                     while (true)
@@ -254,7 +254,7 @@ internal class Program
                                     connectors.Add(conn);
                             }
                         }
-                        catch (OperationCanceledException)
+                        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException)
                         {
                             break;
                         }
@@ -323,7 +323,7 @@ internal class Program
                 return;
 
 
-            var client = new UdpClient();
+            using var client = new UdpClient();
             var helloMessage = Encoding.ASCII.GetBytes("SEC_HUB -GETLOGS");
             client.Send(helloMessage, helloMessage.Length, new IPEndPoint(addr, 55600));
             Console.WriteLine("Request sended...waiting for logs");
@@ -378,7 +378,7 @@ internal class Program
                 return;
 
 
-            var client = new UdpClient();
+            using var client = new UdpClient();
             var helloMessage = Encoding.ASCII.GetBytes("SEC_HUB -RESET");
             client.Send(helloMessage, helloMessage.Length, new IPEndPoint(addr, 55600));
             Console.WriteLine("Request sended...");
@@ -397,7 +397,7 @@ internal class Program
             if (!IPAddress.TryParse(sel.IP, out var addr))
                 return;
 
-            var client = new UdpClient();
+            using var client = new UdpClient();
             var helloMessage = Encoding.ASCII.GetBytes("SEC_HUB -GETDATETIME");
             client.Send(helloMessage, helloMessage.Length, new IPEndPoint(addr, 55600));
             Console.WriteLine("Request sended...waiting for date & time");
