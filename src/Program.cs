@@ -341,6 +341,7 @@ internal class Program
                     Console.WriteLine("No logs...");
                     Console.WriteLine("");
                     Console.WriteLine("Press ENTER key to continue...");
+                    Console.ReadLine();
                     return;
                 }
 
@@ -357,12 +358,14 @@ internal class Program
                 Console.WriteLine("Time is out... No logs");
                 Console.WriteLine("");
                 Console.WriteLine("Press ENTER key to continue...");
+                Console.ReadLine();
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error while getting logs: " + ex.ToString());
                 Console.WriteLine("");
                 Console.WriteLine("Press ENTER key to continue...");
+                Console.ReadLine();
             }
 
         }
@@ -415,6 +418,7 @@ internal class Program
                     Console.WriteLine("No response...");
                     Console.WriteLine("");
                     Console.WriteLine("Press ENTER key to continue...");
+                    Console.ReadLine();
                     return;
                 }
 
@@ -429,12 +433,14 @@ internal class Program
                 Console.WriteLine("Time is out... No respone");
                 Console.WriteLine("");
                 Console.WriteLine("Press ENTER key to continue...");
+                Console.ReadLine();
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error while getting datetime: " + ex.ToString());
                 Console.WriteLine("");
                 Console.WriteLine("Press ENTER key to continue...");
+                Console.ReadLine();
             }
 
         }
