@@ -460,6 +460,7 @@ internal class Program
                     // Sprawdź czy to IPv4 i nie jest linkiem lokalnym
                     if (unicastAddr.Address.AddressFamily == AddressFamily.InterNetwork &&
                         !unicastAddr.Address.IsIPv6LinkLocal &&
+                        !unicastAddr.Address.ToString().StartsWith("169.254.") &&
                         !unicastAddr.Address.IsIPv6Multicast &&
                         !unicastAddr.Address.IsIPv6SiteLocal &&
                         !unicastAddr.Address.IsIPv6Teredo)
