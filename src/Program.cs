@@ -170,8 +170,9 @@ internal class Program
                             }
                         }
                         break;
-                    // Option 5 ends the loop whatever the device count.
+                    // Option 5 ends the loop whatever the device count, and so does the end of input.
                     case "5":
+                    case null:
                         {
                             doWork = false;
                         }

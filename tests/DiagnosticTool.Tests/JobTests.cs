@@ -117,6 +117,8 @@ public class JobTests
         Assert.Single(DeviceLists(output).Single());
         Assert.DoesNotContain("Select device", output);
         Assert.EndsWith($"3. Get date and time on device{NL}4. Exit{NL}App closed. Press ENTER key to exit...{NL}", output);
+        // The end of input leaves the menu too.
+        Assert.EndsWith($"5. Exit{NL}App closed. Press ENTER key to exit...{NL}", RunMain());
     }
 
     private static string RunMain(params string[] input)
