@@ -85,7 +85,7 @@ internal class Program
             {
                 Console.WriteLine("No SecurityHUB devices found in network. Try again? (Y/N)");
                 var retry = Console.ReadLine();
-                if ((retry?.ToUpper() == "Y"))
+                if (retry?.ToUpper() == "Y")
                 {
                     continue;
                 }
