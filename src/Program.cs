@@ -281,9 +281,6 @@ internal class Program
                     if (connector != null)
                         connector.IsSelected = true;
                 }
-
-                udpClient.Close();
-                udpClient.Dispose();
             }
             catch (Exception ex)
             {
